@@ -743,14 +743,14 @@ namespace TeldaLor.PcLink.Meter
         /// Returns the 8-byte type and the 16-byte ID exactly as stored, including any padding
         /// characters. A null reply byte array throws.
         /// </summary>
-        public Td3166_GPRSConfig GetGateWayTypeID()
+        public Td3261_GPRSConfig GetGateWayTypeID()
         {
             #region
             //81 16 1 0 S
             //51 16 1 -- D0 D1 … DFF ..S
             byte[] buffer;
             byte[] data;
-            Td3166_GPRSConfig Td3166_GPRSConfig=new Td3166_GPRSConfig();
+            Td3261_GPRSConfig Td3166_GPRSConfig=new Td3261_GPRSConfig();
 
             buffer = new byte[133] {
                 0x51, 0x16, 1, 0,

@@ -114,7 +114,7 @@ namespace TeldaLor.PcLink.Meter
             // pressure record (set).
             if ((retBytes[2] & 0x80) / 0x80 == 0)
             {
-                return new Record.BloodGlucose2in1(retBytes);
+                return new Record.BloodGlucose(retBytes);
             }
             else
             {

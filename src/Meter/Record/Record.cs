@@ -266,4 +266,26 @@ namespace TeldaLor.PcLink.Meter.Record
         /// </summary>
         Room,
     }
+
+    /// <summary>
+    /// 血液檢體種類
+    /// </summary>
+    public enum BloodParameter1
+    {
+        /// <summary>
+        /// General
+        /// </summary>
+        Gen,
+    }
+
+    /// <summary>
+    /// 量測項目
+    /// </summary>
+    public enum BloodParameter2
+    {
+        /// <summary>
+        /// 血糖
+        /// </summary>
+        Glucose,
+    }
 }
