@@ -176,8 +176,8 @@ namespace TeldaLor.PcLink.Meter
 
 
         /// <summary>
-        /// The count is big-endian here: reply byte 2 is the high byte. For example 0x01, 0x2C
-        /// gives 300.
+        /// The count is little-endian, as the index GetRecord sends: reply byte 2 is the low byte.
+        /// For example 0x2C, 0x01 gives 300.
         /// </summary>
         public int GetRecordCount()
         {
@@ -187,7 +187,7 @@ namespace TeldaLor.PcLink.Meter
             try
             {
                 byte[] data = connection.SendAndReceive(buffer, 8);
-                return data[2] * 256 + data[3];
+                return data[3] * 256 + data[2];
 
             }
             catch (Exception ex) { throw ex; }
@@ -436,7 +436,7 @@ namespace TeldaLor.PcLink.Meter
 
         /// <summary>
         /// content must be exactly 16 bytes. Any other length returns false without sending
-        /// anything. True requires a 22-byte reply that starts 0x33, 0x53.
+        /// anything. True requires a 22-byte reply that starts 0x51, 0x83.
         /// </summary>
         public bool writeEEPROM(Byte lowByteAddress, Byte highByteAddress, Byte[] content)
         {
@@ -456,7 +456,7 @@ namespace TeldaLor.PcLink.Meter
             {
                 data_temp = connection.SendAndReceive(buffer, 22);
 
-                if ((data_temp.Length == 22) && (data_temp[0] == 0x33) && (data_temp[1] == 0x53))
+                if ((data_temp.Length == 22) && (data_temp[0] == 0x51) && (data_temp[1] == 0x83))
                 {
                     bResult = true;
                 }
@@ -472,8 +472,8 @@ namespace TeldaLor.PcLink.Meter
 
         /// <summary>
         /// Splits the APN over the same two 16-byte blocks that GetAPN reads: bytes 0..15 go to
-        /// sub-command 0x05 and bytes 16..31 go to 0x06, zero-padded. Both replies must start 0x33,
-        /// 0x51 for the method to return true.
+        /// sub-command 0x05 and bytes 16..31 go to 0x06, zero-padded. Both replies must start 0x51,
+        /// 0x81 for the method to return true.
         /// </summary>
         public bool SetAPN(string APN)
         {
@@ -528,8 +528,8 @@ namespace TeldaLor.PcLink.Meter
                 data_hi = connection.SendAndReceive(buffer_hi, 22);
                 data_lo = connection.SendAndReceive(buffer_lo, 22);
 
-                if ((data_hi.Length == 22) && (data_hi[0] == 0x33) && (data_hi[1] == 0x51)
-                    && (data_lo.Length == 22) && (data_lo[0] == 0x33) && (data_lo[1] == 0x51))
+                if ((data_hi.Length == 22) && (data_hi[0] == 0x51) && (data_hi[1] == 0x81)
+                    && (data_lo.Length == 22) && (data_lo[0] == 0x51) && (data_lo[1] == 0x81))
                 {
                     result = true;
                 }
@@ -574,7 +574,7 @@ namespace TeldaLor.PcLink.Meter
             try
             {
                 data = connection.SendAndReceive(buffer, 22);
-                if ((data.Length == 22) && (data[0] == 0x33) && (data[1] == 0x51))
+                if ((data.Length == 22) && (data[0] == 0x51) && (data[1] == 0x81))
                 {
                     result = true;
                 }
@@ -590,7 +590,7 @@ namespace TeldaLor.PcLink.Meter
 
         /// <summary>
         /// Sends a command with fixed argument bytes 0x58, 0x69. Returns true only for a 22-byte
-        /// reply that starts 0x33, 0x51.
+        /// reply that starts 0x51, 0x81.
         /// </summary>
         public bool CalcPage2Chksum()
         {
@@ -608,7 +608,7 @@ namespace TeldaLor.PcLink.Meter
             try
             {
                 data = connection.SendAndReceive(buffer, 22);
-                if ((data.Length == 22) && (data[0] == 0x33) && (data[1] == 0x51))
+                if ((data.Length == 22) && (data[0] == 0x51) && (data[1] == 0x81))
                 {
                     result = true;
                 }

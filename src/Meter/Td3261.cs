@@ -252,8 +252,8 @@ namespace TeldaLor.PcLink.Meter
                 command = new byte[0x15];
                 command[0] = 0x51;
                 command[1] = 0x81;
-                command[2] = 0x00;
-                command[3] = (byte)0x00;
+                command[2] = 0x36;
+                command[3] = (byte)0x47;
                 for (int i = 1; i < 17; i++)
                 {
                     one = aesKey.Substring((i - 1) * 2, 2);

@@ -165,7 +165,7 @@ namespace TeldaLor.PcLink.Meter.Record
                 bufferData = connection.SendAndReceive(new byte[] { 0x51, 0x2B, 0x00, 0x00, 0x00, 0x00, 0xA3 }, 0x08);
             else
                 bufferData = connection.SendAndReceiveNoChecksum(new byte[] { 0x51, 0x2B, 0x00, 0x00, 0x00, 0x00, 0xA3 }, 0x07, 0x01);
-            // Unlike the Td3166 count, this value is little-endian: byte 3 is the high byte.
+            // Like the Td3166 count, this value is little-endian: byte 3 is the high byte.
             int recordAmount = (bufferData[3] << 8) + bufferData[2];
             log.Debug("Storage Number : " + recordAmount);
             return recordAmount;
@@ -339,7 +339,7 @@ namespace TeldaLor.PcLink.Meter.Record
 
         /// <summary>
         /// On pointer-based firmware, clearing resets the oldest and newest pointers to 0xFFFF and
-        /// the count to 0. The non-checksum form uses different command bytes.
+        /// the count to 0. Both forms write the same words with 0x32.
         /// </summary>
         public override void ClearAllRecords(MeterUserNo userNo)
         {
@@ -360,9 +360,9 @@ namespace TeldaLor.PcLink.Meter.Record
                     }
                     else
                     {
-                        connection.SendAndReceiveNoChecksum(new byte[] { 0x51, 0x98, 0x3E, 0x00, 0xFF, 0xFF, 0xA3 }, 0x07, 1);
-                        connection.SendAndReceiveNoChecksum(new byte[] { 0x51, 0x96, 0x3C, 0x00, 0xFF, 0xFF, 0xA3 }, 0x07, 1);
-                        connection.SendAndReceiveNoChecksum(new byte[] { 0x51, 0x94, 0x3A, 0x00, 0x00, 0x00, 0xA3 }, 0x07, 1);
+                        connection.SendAndReceiveNoChecksum(new byte[] { 0x51, 0x32, 0x98, 0x00, 0xFF, 0xFF, 0xA3 }, 0x07, 1);
+                        connection.SendAndReceiveNoChecksum(new byte[] { 0x51, 0x32, 0x96, 0x00, 0xFF, 0xFF, 0xA3 }, 0x07, 1);
+                        connection.SendAndReceiveNoChecksum(new byte[] { 0x51, 0x32, 0x94, 0x00, 0x00, 0x00, 0xA3 }, 0x07, 1);
                     }
                 }
                 else

@@ -15,9 +15,8 @@ namespace TeldaLor.PcLink.Meter.Record {
         public Td4222BloodGlucose(byte[] rx22DataBytes) { //for 4222T
             int now = System.DateTime.Now.Year;
             int year = 2008; //Default year
-            // The base year is the current year when it is divisible by 4, otherwise 2008; the
-            // two-bit offset is added to it.
-            year = now % 4 == 0 ? now : year;
+            // The base year is the latest year divisible by 4; the two-bit offset is added to it.
+            year = now - now % 4;
             recordRawBytes = rx22DataBytes;
             int monthS = ((rx22DataBytes[1] & 0xC0) / 0x40) + year;
             // A year beyond the current one is stepped back by four. For example in 2024 offset 3
