@@ -654,7 +654,7 @@ namespace TeldaLor.PcLink.Meter
                 throw e;
             }
             // Reads the URL text from reply index 4 to 131, matching the 128-byte field.
-            rxurl = MeterCmdUtil.getString(res, 4, 131);
+            rxurl = MeterCmdUtil.getString(res, 4, 132);
             
             return rxurl;
         }

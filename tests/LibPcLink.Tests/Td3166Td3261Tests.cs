@@ -172,9 +172,10 @@ namespace LibPcLink.Tests {
                 new[] { back.GateWayType, back.PIN2Code, back.GateWayID, back.DeviceType, back.PINCode, back.DeviceID, back.APN });
 
             c.Answer(Page(0x17, 3));
-            meter.setURL(URLEnum.URL2, "https://meter.example/upload");
+            string url = "https://meter.example/" + new string('u', 106);
+            meter.setURL(URLEnum.URL2, url);
             c.Echo(0x16, c.Sent.Last());
-            Assert.Equal("https://meter.example/upload", meter.readURL(URLEnum.URL2));
+            Assert.Equal(url, meter.readURL(URLEnum.URL2));
             Assert.Equal(3, c.Sent.Last()[2]);
         }
     }
