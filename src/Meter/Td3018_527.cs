@@ -132,8 +132,8 @@ namespace TeldaLor.PcLink.Meter {
                 }
                 else {                             // OldestIdx ~ MaxRecord
                     // Past NewestIdx the index wraps to the top of the ring. For example OldestIdx
-                    // 10, NewestIdx 5, recIndex 7 gives 0x0400 + (351+10-7)*8 = 0x0EB0.
-                    baseAddr = MemoryBase + ((MaxRecord + OldestIdx - recIndex) * MemoryOffset);
+                    // 6, NewestIdx 5, recIndex 7 gives 0x0400 + (351+5-7)*8 = 0x0EE8.
+                    baseAddr = MemoryBase + ((MaxRecord + NewestIdx - recIndex) * MemoryOffset);
                 }
             }//if End
 		

@@ -30,6 +30,13 @@ namespace LibPcLink.Tests {
             Assert.Equal(ScriptedConnection.Taken, record.MeasureDateTime);
             Assert.Equal(new[] { 120, 80, 72 }, new[] { record.Systolic, record.Diastolic, record.Pulse });
 
+            c.Words(false, 3, 0, 1, 0, 2, 0);
+            meter.GetRecordAmount();
+            int read = c.Sent.Count;
+            c.Words(false, P);
+            meter.GetRecord(2);
+            Assert.Equal(new byte[] { 0xF0, 0x0E, 0xF2, 0x0E, 0xF4, 0x0E, 0xF6, 0x0E }, Addresses(c, read));
+
             c.Sent.Clear();
             c.AnswerNoChecksum(0x32, 0, 0, 0, 0).AnswerNoChecksum(0x32, 0, 0, 0, 0).AnswerNoChecksum(0x32, 0, 0, 0, 0);
             meter.ClearAllRecords();
@@ -86,19 +93,30 @@ namespace LibPcLink.Tests {
             Assert.Equal(new byte[] { 0x00, 0x05, 0x02, 0x05, 0x04, 0x05, 0x06, 0x05 }, Addresses(c, c.Sent.Count - 4));
             Assert.Equal(8, c.Sent.Last().Length);
             Assert.Equal(120, record.Systolic);
+
+            checksumModel();
+            firmwareRev20();
+            c.Words(true, 3, 0, 1, 0, 2, 0);
+            meter.GetRecordAmount();
+            checksumModel();
+            firmwareRev20();
+            c.Words(true, P);
+            meter.GetRecord(2);
+            Assert.Equal(new byte[] { 0xF0, 0x0F, 0xF2, 0x0F, 0xF4, 0x0F, 0xF6, 0x0F }, Addresses(c, c.Sent.Count - 4));
         }
 
         [Fact]
         public void Td3213ClearWithoutChecksumResetsThePointerWordsItReads() {
             ScriptedConnection c = new ScriptedConnection();
             Td3213 meter = new Td3213(c, 0, 0, 100, 2);
-            c.Words(false, 0x13, 0x32, 0x13, 0x32).Answer(0x29, 0x83, 0x21, 20, 1);
+            c.Words(false, 0x13, 0x32, 0x13, 0x32).AnswerNoChecksum(0x29, 0x83, 0x21, 20, 1);
             for (int i = 0; i < 3; i++) {
                 c.AnswerNoChecksum(0x32, 0, 0, 0, 0);
             }
 
             meter.ClearAllRecords();
 
+            Assert.Equal(new byte[] { 0x51, 0x29, 0x00, 0x00, 0x00, 0x00, 0xA3 }, c.Sent[2]);
             Assert.Equal(new byte[] { 0x51, 0x32, 0x98, 0x00, 0xFF, 0xFF, 0xA3 }, c.Sent[3]);
             Assert.Equal(new byte[] { 0x51, 0x32, 0x96, 0x00, 0xFF, 0xFF, 0xA3 }, c.Sent[4]);
             Assert.Equal(new byte[] { 0x51, 0x32, 0x94, 0x00, 0x00, 0x00, 0xA3 }, c.Sent[5]);

@@ -281,7 +281,7 @@ namespace TeldaLor.PcLink.Meter.Record
         /// <summary>
         /// Maps a logical index to a memory address in a ring of MaxRecord 8-byte slots starting at
         /// 1280. For example, with NewestIdx 5 and index 2 the address is 1280 + 3*8 = 1304. Once
-        /// the ring has wrapped, indices past NewestIdx count back from OldestIdx.
+        /// the ring has wrapped, indices past NewestIdx count back from the top of the ring.
         /// </summary>
         private AbstractRecord GetRecordNotTI(int recIndex)
         {
@@ -301,7 +301,7 @@ namespace TeldaLor.PcLink.Meter.Record
                 if (recIndex <= NewestIdx)
                     dtFoundIdx = MemoryBase + (NewestIdx - recIndex) * MemoryOffset;
                 else
-                    dtFoundIdx = MemoryBase + (MaxRecord + OldestIdx - recIndex) * MemoryOffset;
+                    dtFoundIdx = MemoryBase + (MaxRecord + NewestIdx - recIndex) * MemoryOffset;
             }
 
             // 讀取一筆資料 由4個 word組合而成
@@ -387,7 +387,7 @@ namespace TeldaLor.PcLink.Meter.Record
             }
             else
             {
-                byte[] buffer = connection.SendAndReceive(new byte[] { 0x51, 0x29, 0x00, 0x00, 0x00, 0x00, 0xA3 }, 0x08);
+                byte[] buffer = connection.SendAndReceiveNoChecksum(new byte[] { 0x51, 0x29, 0x00, 0x00, 0x00, 0x00, 0xA3 }, 0x07, 0x01);
 
                 int day = buffer[2] & 0x1F;             // Lo byte : 5 bits
                 // The month is split across two bytes: the top 3 bits of byte 2 and the low bit of
