@@ -381,10 +381,10 @@ namespace TeldaLor.PcLink.Connection {
         public HIDConnectWay HIDDeviceConnectWay(out List<DeviceInfo> HidDeviceList,out ushort meterVID, out ushort meterPID) {
             HidDeviceMgr hidDeviceMgr = new HidDeviceMgr();
             HidDeviceInfo[] infos = hidDeviceMgr.GetDeviceList();
-            // Starts as STHID. Each device matching no known pair sets NoDefine, and a match only
+            // Starts as NoDefine. Each device matching no known pair sets NoDefine, and a match only
             // counts if its input report is 64 bytes. The first accepted match wins, and the out
             // IDs stay 0 if none is accepted.
-            HIDConnectWay connectWay = HIDConnectWay.STHID;
+            HIDConnectWay connectWay = HIDConnectWay.NoDefine;
             int index = 0;
             meterVID = (ushort)(index);
             meterPID = (ushort)(index);
@@ -445,9 +445,9 @@ namespace TeldaLor.PcLink.Connection {
             // device as info.
             int index = 0;
             foreach (HidDeviceInfo info in infos) {
-                if (HIDReportLengthCheck(mgr, index) && info.ProductID == SonixPID && info.VendorID == SonixVID ||
+                if (HIDReportLengthCheck(mgr, index) && (info.ProductID == SonixPID && info.VendorID == SonixVID ||
                     info.ProductID == SiliconLabPID && info.VendorID == SiliconLabVID ||
-                    info.ProductID == STPID && info.VendorID == STVID ||
+                    info.ProductID == STPID && info.VendorID == STVID) ||
                     (info.ProductID == STStringPID && info.VendorID == STStringVID))
                 {
                     DeviceInfo tempInfo = new DeviceInfo()

@@ -646,9 +646,8 @@ namespace TeldaLor.PcLink.Meter
             // after it has been converted.
             byte[] inputGateWayType = MeterCmdUtil.ConvertStringToByte(gateWayType);
             byte[] inputGatewayEncoding = MeterCmdUtil.ConvertStringToByte(gatewayID);
-            // The ID may be up to 32 characters, but only its first 16 bytes fit and are written.
-            // Anything beyond 16 is dropped.
-            if ((gateWayType.Length > 0x08) || (gatewayID.Length > 0x20))
+            // The ID field holds 16 bytes, so a longer ID is rejected.
+            if ((gateWayType.Length > 0x08) || (gatewayID.Length > 0x10))
             {
                 throw new Exception("Exceed the length limit");
             }

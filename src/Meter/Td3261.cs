@@ -384,11 +384,9 @@ namespace TeldaLor.PcLink.Meter
                     simInfo = string.Empty;
                     // The IMEI field is read one byte shorter than the other SIM fields.
                     if (simType == SIM3Enum.IMEI) peStrLen = 0x12;
-                    simInfo = MeterCmdUtil.getString(rxData, 4, peStrLen);
+                    simInfo = MeterCmdUtil.getString(rxData, 4, peStrLen).Trim();
                 }
-                // If the reply is short, simInfo stays null and Trim throws
-                // NullReferenceException.
-                return simInfo.Trim();
+                return simInfo;
             }
             catch (Exception e)
             {
@@ -460,10 +458,9 @@ namespace TeldaLor.PcLink.Meter
                 command[3] = (byte)0x00;
                 for (int i = 4; i <= 0x83; i++) command[i] = (byte)0x00;
                 command[132] = 0xa3;
-                // Reads the current profile first so null fields can be copied back unchanged. A
-                // null reply passes this check but then fails when a null field is copied.
+                // Reads the current profile first so null fields can be copied back unchanged.
                 byte[] orRxData = connection.SendAndReceive(command, 134);
-                if ((orRxData != null) && (orRxData.Length < 134)) return false;
+                if ((orRxData == null) || (orRxData.Length < 134)) return false;
 
                 command[0] = 0x51;
                 command[1] = 0x17;

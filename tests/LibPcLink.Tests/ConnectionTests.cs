@@ -78,8 +78,7 @@ namespace LibPcLink.Tests {
             Assert.Empty(devices);
             Assert.Equal(0, vid);
             Assert.Equal(0, pid);
-            bool anyHidDevice = HidSharp.DeviceList.Local.GetHidDevices().GetEnumerator().MoveNext();
-            Assert.Equal(anyHidDevice ? AbstractConnection.HIDConnectWay.NoDefine : AbstractConnection.HIDConnectWay.STHID, way);
+            Assert.Equal(AbstractConnection.HIDConnectWay.NoDefine, way);
         }
     }
 }
