@@ -13,23 +13,22 @@ namespace TeldaLor.PcLink.Meter.Record {
         private int ambient;
 
         public Td4222BloodGlucose(byte[] rx22DataBytes) { //for 4222T
-            int now = System.DateTime.Now.Year;
-            int year = 2008; //Default year
+            int now = DateTime.Now.Year;
             // The base year is the latest year divisible by 4; the two-bit offset is added to it.
-            year = now - now % 4;
+            int baseYear = now - now % 4;
             recordRawBytes = rx22DataBytes;
-            int monthS = ((rx22DataBytes[1] & 0xC0) / 0x40) + year;
+            int recordYear = ((rx22DataBytes[1] & 0xC0) / 0x40) + baseYear;
             // A year beyond the current one is stepped back by four. For example in 2024 offset 3
             // gives 2027, which becomes 2023.
-            monthS = monthS > now ? monthS - 4 : monthS;
-            int monthE = Convert.ToInt32((rx22DataBytes[1] & 0x3C) >> 2);
-            int day = Convert.ToInt32((rx22DataBytes[1] & 3) * 8 + ((rx22DataBytes[0] & 0xE0) / 0x20));
+            recordYear = recordYear > now ? recordYear - 4 : recordYear;
+            int month = (rx22DataBytes[1] & 0x3C) >> 2;
+            int day = (rx22DataBytes[1] & 3) * 8 + ((rx22DataBytes[0] & 0xE0) / 0x20);
             int hour = rx22DataBytes[0] & 0x1F;
             int minute = (rx22DataBytes[3] & 0xFC) / 0x04;
             // DateTime throws if the packed month, day, hour or minute is out of range.
-            measureDateTime = new DateTime(monthS, monthE, day, hour, minute, 0);
+            measureDateTime = new DateTime(recordYear, month, day, hour, minute, 0);
             // Glucose is 10 bits: the low two bits of byte 3 above all of byte 2, so 0..1023.
-            glucose = (rx22DataBytes[3] & 03) * 256 + rx22DataBytes[2];
+            glucose = (rx22DataBytes[3] & 0x03) * 256 + rx22DataBytes[2];
             codeNo = 0;
             ambient = 0;
             _bloodPara1 = BloodParameter1.Gen;
