@@ -42,18 +42,18 @@ namespace TeldaLor.PcLink.Meter {
             {
                 // Reads one 16-bit word from meter memory; the reply carries the low byte at index
                 // 4 and the high byte at index 5, returned low byte first.
-                byte[] rxData2;
+                byte[] rxData;
                 byte[] txData = new byte[] { 0x51, 0x22, 0x00, 0x00, 0x00, 0x00, 0xA3 };
                 byte[] retData = new byte[2];
 
                 txData[2] = lowByteAddress;
                 txData[3] = highByteAddress;
-                rxData2 = connection.SendAndReceiveNoChecksum(txData, 7, 2);
-                retData[0] = rxData2[4];
-                retData[1] = rxData2[5];
+                rxData = connection.SendAndReceiveNoChecksum(txData, 7, 2);
+                retData[0] = rxData[4];
+                retData[1] = rxData[5];
                 return retData;
             }
-        }//Td3018 End
+        }//GetMemoryData End
 
         //取得儀器型號
         /// <summary>
@@ -64,7 +64,7 @@ namespace TeldaLor.PcLink.Meter {
             // The model number is a little-endian word at address 2, padded to four digits; for
             // example bytes 0x0A,0x0C give 3082 and parse as "Td3082". Enum.Parse throws when no
             // MeterType member has that name.
-            byte[] rxData = GetMemoryData((Byte)2, (Byte)0);
+            byte[] rxData = GetMemoryData(2, 0);
             String s = String.Format("{0:d4}", (rxData[1] * 256 + rxData[0]));
             return (MeterType)Enum.Parse(typeof(MeterType), ("Td" + s));
         }//GetMeterType() End
@@ -85,14 +85,14 @@ namespace TeldaLor.PcLink.Meter {
         public int GetRecordAmount() {
             // Must run before GetRecord, which relies on NewestIdx and OldestIdx set here. The
             // count sits at 58, newest index at 60 and oldest index at 62.
-            byte[] rxData = GetMemoryData((Byte)(58), (Byte)(0));
+            byte[] rxData = GetMemoryData(58, 0);
             int readTotalRecords = ((rxData[1] << 8) + rxData[0]);
-            rxData = GetMemoryData((Byte)(60), (Byte)(0));
+            rxData = GetMemoryData(60, 0);
             NewestIdx = ((rxData[1] << 8) + rxData[0]);
             // 0xFFFF is the value ClearAllRecords writes to these words, so it is treated as index
             // 0.
             if (NewestIdx == 65535) NewestIdx = 0;
-            rxData = GetMemoryData((Byte)(62), (Byte)(0));
+            rxData = GetMemoryData(62, 0);
             OldestIdx = ((rxData[1] << 8) + rxData[0]);
             if (OldestIdx == 65535) OldestIdx = 0;
 		
@@ -115,8 +115,8 @@ namespace TeldaLor.PcLink.Meter {
 		/// <param name="recIndex">紀錄索引</param>
 		/// <returns>AbstractRecord 回傳指定量測筆數的資料</returns>
         public AbstractRecord GetRecord(int recIndex) {
-            Byte lowXXXByte = 0;
-            Byte highXXXByte = 0;
+            Byte addrLo = 0;
+            Byte addrHi = 0;
             int baseAddr = 0;
             byte[] retByte = new byte[8];
 
@@ -127,7 +127,7 @@ namespace TeldaLor.PcLink.Meter {
 
             }
             else if (OldestIdx > 0) {
-                if (recIndex <= (int)NewestIdx) {   // NewestIdx ~ 0
+                if (recIndex <= NewestIdx) {   // NewestIdx ~ 0
                     baseAddr = MemoryBase + (NewestIdx - recIndex) * MemoryOffset;
                 }
                 else {                             // OldestIdx ~ MaxRecord
@@ -139,9 +139,9 @@ namespace TeldaLor.PcLink.Meter {
 		
             // Each record is 8 bytes, read as four consecutive 2-byte words.
             for (int i = 0; i < 4; i++) {
-                    lowXXXByte = Convert.ToByte((baseAddr + i * 2) & 0xFF);
-                    highXXXByte = Convert.ToByte((baseAddr + i * 2) >> 8);
-                    byte[] rxData = GetMemoryData(lowXXXByte, highXXXByte);
+                    addrLo = Convert.ToByte((baseAddr + i * 2) & 0xFF);
+                    addrHi = Convert.ToByte((baseAddr + i * 2) >> 8);
+                    byte[] rxData = GetMemoryData(addrLo, addrHi);
                     retByte[i * 2] = rxData[0];
                     retByte[i * 2 + 1] = rxData[1];
             }
