@@ -53,7 +53,7 @@ namespace TeldaLor.PcLink.Meter.Record
         public bool IsTIModel()
         {
             bool isTi = false;
-            byte[] deviceCode = new byte[2];
+            byte[] deviceCode;
             try
             {
                 // The no-checksum read is tried first. If it throws for any reason, the
@@ -62,7 +62,7 @@ namespace TeldaLor.PcLink.Meter.Record
                 deviceCode = GetMemoryData(0x00, 0x00);
                 IsHasCheckSum = false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 deviceCode = base.GetMemoryData(0x00, 0x00);
                 IsHasCheckSum = true;
@@ -70,8 +70,8 @@ namespace TeldaLor.PcLink.Meter.Record
 
             // Word 0 is read as the device code, high byte first. For example bytes 0x37, 0x04
             // give the string "0437".
-            string DevCode = deviceCode[1].ToString("X2") + deviceCode[0].ToString("X2");
-            switch (DevCode)
+            string devCode = deviceCode[1].ToString("X2") + deviceCode[0].ToString("X2");
+            switch (devCode)
             {
                 case "0437"://Td3213(TI)
                     isTi = true;
@@ -92,7 +92,7 @@ namespace TeldaLor.PcLink.Meter.Record
                 deviceCode = GetMemoryData(0x00, 0x00);
                 IsHasCheckSum = false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 deviceCode = base.GetMemoryData(0x00, 0x00);
                 IsHasCheckSum = true;
@@ -268,7 +268,7 @@ namespace TeldaLor.PcLink.Meter.Record
 
             // Bit 7 of data byte 2 marks the record as blood pressure. When it is clear, the
             // record is blood glucose.
-            if ((recData[2] & 0x80) / (0x80) == 0)
+            if ((recData[2] & 0x80) / 0x80 == 0)
             {
                 return new BloodGlucose(recData);
             }
@@ -289,29 +289,29 @@ namespace TeldaLor.PcLink.Meter.Record
             byte addrLo = 0;
             byte addrHi = 0;
 
-            int dtFoundIdx = 0;
+            int baseAddr = 0;
             byte[] data = new byte[8];
 
             if (OldestIdx == 0)
             {
-                dtFoundIdx = MemoryBase + (NewestIdx - recIndex) * MemoryOffset;
+                baseAddr = MemoryBase + (NewestIdx - recIndex) * MemoryOffset;
             }
             else if (OldestIdx > 0)
             {
                 if (recIndex <= NewestIdx)
-                    dtFoundIdx = MemoryBase + (NewestIdx - recIndex) * MemoryOffset;
+                    baseAddr = MemoryBase + (NewestIdx - recIndex) * MemoryOffset;
                 else
-                    dtFoundIdx = MemoryBase + (MaxRecord + NewestIdx - recIndex) * MemoryOffset;
+                    baseAddr = MemoryBase + (MaxRecord + NewestIdx - recIndex) * MemoryOffset;
             }
 
             // 讀取一筆資料 由4個 word組合而成
             byte[] bufferData;
             for (int i = 0; i < 4; ++i)
             {
-                // Each record is four consecutive words, so the loop reads addresses dtFoundIdx,
+                // Each record is four consecutive words, so the loop reads addresses baseAddr,
                 // +2, +4 and +6.
-                addrLo = Convert.ToByte(((dtFoundIdx + i * 2) & 0xFF));
-                addrHi = Convert.ToByte((dtFoundIdx + i * 2) >> 8);
+                addrLo = Convert.ToByte(((baseAddr + i * 2) & 0xFF));
+                addrHi = Convert.ToByte((baseAddr + i * 2) >> 8);
 
                 if (IsHasCheckSum)
                 { bufferData = base.GetMemoryData(addrLo, addrHi); }
@@ -322,7 +322,7 @@ namespace TeldaLor.PcLink.Meter.Record
                 data[i * 2 + 1] = bufferData[1];
             }
 
-            if ((data[2] & 0x80) / (0x80) == 0)
+            if ((data[2] & 0x80) / 0x80 == 0)
             {
                 return new BloodGlucose(data);
             }
