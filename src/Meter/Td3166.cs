@@ -149,22 +149,22 @@ namespace TeldaLor.PcLink.Meter
                     byte[] sysFlag = new byte[4];
                     Td3166_SysConfig td3166SysConfig = new Td3166_SysConfig();
                     for (int i = 0; i < 4; i++) { sysFlag[i] = data[2 + i]; }
-                    td3166SysConfig.AbnormalIndicator = Convert.ToInt16(sysFlag[0] & 0x01);
-                    td3166SysConfig.HRV = Convert.ToInt16((sysFlag[0] & 0x02) >> 1);
+                    td3166SysConfig.AbnormalIndicator = sysFlag[0] & 0x01;
+                    td3166SysConfig.HRV = (sysFlag[0] & 0x02) >> 1;
                     // Mask 0x0C covers bits 2 and 3, so a flag byte of 0x0C gives IOT = 3.
-                    td3166SysConfig.IOT = Convert.ToInt16((sysFlag[0] & 0x0C) >> 2);
-                    td3166SysConfig.Language = Convert.ToInt16((sysFlag[0] & 0x30) >> 4);
-                    td3166SysConfig.AutoSend = Convert.ToInt16((sysFlag[0] & 0x40) >> 6);
-                    td3166SysConfig.VoiceChip = Convert.ToInt16((sysFlag[0] & 0x80) >> 7);
-                    td3166SysConfig.CycleMode = Convert.ToInt16(sysFlag[1] & 0x01);
-                    td3166SysConfig.WaveformReadout = Convert.ToInt16((sysFlag[1] & 0x02) >> 1);
-                    td3166SysConfig.DateFormat = Convert.ToInt16((sysFlag[1] & 0x04) >> 2);
-                    td3166SysConfig.TimeFormat = Convert.ToInt16((sysFlag[1] & 0x08) >> 3);
+                    td3166SysConfig.IOT = (sysFlag[0] & 0x0C) >> 2;
+                    td3166SysConfig.Language = (sysFlag[0] & 0x30) >> 4;
+                    td3166SysConfig.AutoSend = (sysFlag[0] & 0x40) >> 6;
+                    td3166SysConfig.VoiceChip = (sysFlag[0] & 0x80) >> 7;
+                    td3166SysConfig.CycleMode = sysFlag[1] & 0x01;
+                    td3166SysConfig.WaveformReadout = (sysFlag[1] & 0x02) >> 1;
+                    td3166SysConfig.DateFormat = (sysFlag[1] & 0x04) >> 2;
+                    td3166SysConfig.TimeFormat = (sysFlag[1] & 0x08) >> 3;
                     // Mask 0x70 covers bits 4 to 6, so 0x50 gives Voice = 5.
-                    td3166SysConfig.Voice = Convert.ToInt16((sysFlag[1] & 0x70) >> 4);
-                    td3166SysConfig.DualLanguage = Convert.ToInt16((sysFlag[1] & 0x80) >> 7);
-                    td3166SysConfig.IoTShow = Convert.ToInt16((sysFlag[2] & 0x08) >> 3);
-                    td3166SysConfig.cuff = Convert.ToInt16((sysFlag[2] & 0x10) >> 4);
+                    td3166SysConfig.Voice = (sysFlag[1] & 0x70) >> 4;
+                    td3166SysConfig.DualLanguage = (sysFlag[1] & 0x80) >> 7;
+                    td3166SysConfig.IoTShow = (sysFlag[2] & 0x08) >> 3;
+                    td3166SysConfig.cuff = (sysFlag[2] & 0x10) >> 4;
                     
                     return td3166SysConfig; 
                 }
@@ -749,7 +749,7 @@ namespace TeldaLor.PcLink.Meter
             //51 16 1 -- D0 D1 … DFF ..S
             byte[] buffer;
             byte[] data;
-            Td3261_GPRSConfig Td3166_GPRSConfig=new Td3261_GPRSConfig();
+            Td3261_GPRSConfig gprsConfig = new Td3261_GPRSConfig();
 
             buffer = new byte[133] {
                 0x51, 0x16, 1, 0,
@@ -773,19 +773,19 @@ namespace TeldaLor.PcLink.Meter
 
                 for (int i = 4; i < 4 + 8; i++)
                 {
-                    Td3166_GPRSConfig.GateWayType += Convert.ToChar(data[i]);
+                    gprsConfig.GateWayType += Convert.ToChar(data[i]);
                 }
 
                 for (int i = 4 + 8; i < 4 + 8 + 0x10; i++)
                 {
-                    Td3166_GPRSConfig.GateWayID += Convert.ToChar(data[i]);
+                    gprsConfig.GateWayID += Convert.ToChar(data[i]);
                 }
             }
             catch (Exception ex)
             {
                 throw ex;
             }
-            return Td3166_GPRSConfig;
+            return gprsConfig;
             #endregion
         }
 
