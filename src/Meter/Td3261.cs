@@ -96,19 +96,19 @@ namespace TeldaLor.PcLink.Meter
             }
             // A record needs two commands, 0x25 and 0x26, each giving four data bytes at reply
             // indexes 2..5.
-            byte[] rxData4 = connection.SendAndReceive(new byte[] { 0x51, 0x25, (byte)newRecIndex, (byte)newRecIndexH, 0x00, (byte)userNo, 0xA3 }, 8);
-            byte[] rxData5 = connection.SendAndReceive(new byte[] { 0x51, 0x26, (byte)newRecIndex, (byte)newRecIndexH, 0x00, (byte)userNo, 0xA3 }, 8);
+            byte[] rxData25 = connection.SendAndReceive(new byte[] { 0x51, 0x25, (byte)newRecIndex, (byte)newRecIndexH, 0x00, (byte)userNo, 0xA3 }, 8);
+            byte[] rxData26 = connection.SendAndReceive(new byte[] { 0x51, 0x26, (byte)newRecIndex, (byte)newRecIndexH, 0x00, (byte)userNo, 0xA3 }, 8);
 
             byte[] retBytes = new byte[8];
-            retBytes[0] = rxData4[2];
-            retBytes[1] = rxData4[3];
-            retBytes[2] = rxData4[4];
-            retBytes[3] = rxData4[5];
+            retBytes[0] = rxData25[2];
+            retBytes[1] = rxData25[3];
+            retBytes[2] = rxData25[4];
+            retBytes[3] = rxData25[5];
 
-            retBytes[4] = rxData5[2];
-            retBytes[5] = rxData5[3];
-            retBytes[6] = rxData5[4];
-            retBytes[7] = rxData5[5];
+            retBytes[4] = rxData26[2];
+            retBytes[5] = rxData26[3];
+            retBytes[6] = rxData26[4];
+            retBytes[7] = rxData26[5];
 
             // Bit 7 of the third record byte separates a glucose record (clear) from a blood
             // pressure record (set).
@@ -213,8 +213,8 @@ namespace TeldaLor.PcLink.Meter
                 command[0] = 0x51;
                 command[1] = 0x80;
                 command[2] = 0x05;
-                command[3] = (byte)0x01;
-                for (int i = 0x04; i <= 0x13; i++) command[i] = (byte)0x00;
+                command[3] = 0x01;
+                for (int i = 0x04; i <= 0x13; i++) command[i] = 0x00;
                 command[0x14] = 0xa3;
 
                 // The APN is read in two halves from addresses 5 and 6 and concatenated.
@@ -225,8 +225,8 @@ namespace TeldaLor.PcLink.Meter
                 command[0] = 0x51;
                 command[1] = 0x80;
                 command[2] = 0x06;
-                command[3] = (byte)0x01;
-                for (int i = 0x04; i <= 0x13; i++) command[i] = (byte)0x00;
+                command[3] = 0x01;
+                for (int i = 0x04; i <= 0x13; i++) command[i] = 0x00;
                 command[0x14] = 0xa3;
 
                 rxData = connection.SendAndReceive(command, 22);
@@ -253,7 +253,7 @@ namespace TeldaLor.PcLink.Meter
                 command[0] = 0x51;
                 command[1] = 0x81;
                 command[2] = 0x36;
-                command[3] = (byte)0x47;
+                command[3] = 0x47;
                 for (int i = 1; i < 17; i++)
                 {
                     one = aesKey.Substring((i - 1) * 2, 2);
@@ -281,8 +281,8 @@ namespace TeldaLor.PcLink.Meter
             command[0] = 0x51;
             command[1] = 0x80;
             command[2] = 0x36;
-            command[3] = (byte)0x47;
-            for (int i = 0x04; i <= 0x13; i++) command[i] = (byte)0x00;
+            command[3] = 0x47;
+            for (int i = 0x04; i <= 0x13; i++) command[i] = 0x00;
             command[0x14] = 0xa3;
             byte[] rxData;
             try
@@ -317,8 +317,8 @@ namespace TeldaLor.PcLink.Meter
                 command[0] = 0x51;
                 command[1] = 0x82;
                 command[2] = (byte)simType;
-                command[3] = (byte)0x03;
-                for (int i = 0x01; i <= 0x10; i++) command[i + 3] = (byte)0x00;
+                command[3] = 0x03;
+                for (int i = 0x01; i <= 0x10; i++) command[i + 3] = 0x00;
                 command[0x14] = 0xa3;
 
                 byte[] rxData = connection.SendAndReceive(command, 22);
@@ -367,15 +367,15 @@ namespace TeldaLor.PcLink.Meter
         {
             byte[] command;
             string simInfo = null;
-            int peStrLen = 0x13;
+            int endIndex = 0x13;
             try
             {
                 command = new byte[0x15];
                 command[0] = 0x51;
                 command[1] = 0x80;
                 command[2] = (byte)simType;
-                command[3] = (byte)0x01;
-                for (int i = 0x01; i <= 0x10; i++) command[i + 3] = (byte)0x00;
+                command[3] = 0x01;
+                for (int i = 0x01; i <= 0x10; i++) command[i + 3] = 0x00;
                 command[0x14] = 0xa3;
                 byte[] rxData = connection.SendAndReceive(command, 22);
 
@@ -383,8 +383,8 @@ namespace TeldaLor.PcLink.Meter
                 {
                     simInfo = string.Empty;
                     // The IMEI field is read one byte shorter than the other SIM fields.
-                    if (simType == SIM3Enum.IMEI) peStrLen = 0x12;
-                    simInfo = MeterCmdUtil.getString(rxData, 4, peStrLen).Trim();
+                    if (simType == SIM3Enum.IMEI) endIndex = 0x12;
+                    simInfo = MeterCmdUtil.getString(rxData, 4, endIndex).Trim();
                 }
                 return simInfo;
             }
@@ -413,11 +413,11 @@ namespace TeldaLor.PcLink.Meter
                 command[0] = 0x51;
                 command[1] = 0x83;
                 command[2] = (byte)simType;
-                command[3] = (byte)0x03;
+                command[3] = 0x03;
                 for (int i = 1; i <= 16; i++)
                 {
                     if (i <= contents.Length) command[i + 3] = contents[i - 1];
-                    else command[i + 3] = (byte)0x00;
+                    else command[i + 3] = 0x00;
                 }
                 command[0x14] = 0xa3;
                 byte[] rxData = connection.SendAndReceive(command, 22);
@@ -455,8 +455,8 @@ namespace TeldaLor.PcLink.Meter
                 command[0] = 0x51;
                 command[1] = 0x16;//0x51,0x16,01,00,.....
                 command[2] = 0x01;
-                command[3] = (byte)0x00;
-                for (int i = 4; i <= 0x83; i++) command[i] = (byte)0x00;
+                command[3] = 0x00;
+                for (int i = 4; i <= 0x83; i++) command[i] = 0x00;
                 command[132] = 0xa3;
                 // Reads the current profile first so null fields can be copied back unchanged.
                 byte[] orRxData = connection.SendAndReceive(command, 134);
@@ -465,7 +465,7 @@ namespace TeldaLor.PcLink.Meter
                 command[0] = 0x51;
                 command[1] = 0x17;
                 command[2] = 0x01;
-                command[3] = (byte)0x00;
+                command[3] = 0x00;
 
                 // Profile layout in data offsets: gateway type 4..11, PIN2 12..19, gateway ID
                 // 20..51, device type 52..59, PIN 60..67, device ID 68..99, APN 100..131.
@@ -567,8 +567,8 @@ namespace TeldaLor.PcLink.Meter
                 command[0] = 0x51;
                 command[1] = 0x16;
                 command[2] = 0x01;
-                command[3] = (byte)0x00;
-                for (int i = 0x04; i <= 0x83; i++) command[i] = (byte)0x00;
+                command[3] = 0x00;
+                for (int i = 0x04; i <= 0x83; i++) command[i] = 0x00;
                 command[0x84] = 0xa3;
 
                 res = connection.SendAndReceive(command, 134);
@@ -606,10 +606,10 @@ namespace TeldaLor.PcLink.Meter
             command[0] = 0x51;
             command[1] = 0x17;
             command[2] = (byte)URLType;
-            command[3] = (byte)0x00;
+            command[3] = 0x00;
             for (int i = 1; i < 129; i++)
             {
-                if (i > URL.Length) command[i + 3] = (byte)0x00;
+                if (i > URL.Length) command[i + 3] = 0x00;
                 else command[i + 3] = urlByte[i - 1];
             }
             command[0x84] = 0xa3;
@@ -639,8 +639,8 @@ namespace TeldaLor.PcLink.Meter
             command[0] = 0x51;
             command[1] = 0x16;
             command[2] = (byte)URLType;
-            command[3] = (byte)0x00;
-            for (int i = 0x04; i <= 0x83; i++) command[i] = (byte)0x00;
+            command[3] = 0x00;
+            for (int i = 0x04; i <= 0x83; i++) command[i] = 0x00;
             command[0x84] = 0xa3;
             try
             {
@@ -668,15 +668,15 @@ namespace TeldaLor.PcLink.Meter
         {
             byte[] command;
             byte[] res;
-            byte[] retData = new byte[0x0f];
-            int iChkSum1 = 0;
+            byte[] retData;
+            int checksum = 0;
 
             command = new byte[0x15];
             command[0] = 0x51;
             command[1] = 0x82;
             command[2] = lowByteAddress;
             command[3] = highByteAddress;
-            for (int i = 0x04; i <= 0x13; i++) command[i] = (byte)0x00;
+            for (int i = 0x04; i <= 0x13; i++) command[i] = 0x00;
             command[0x14] = 0xa3;
             try
             {
@@ -689,10 +689,10 @@ namespace TeldaLor.PcLink.Meter
 
             // The checksum is the 16-bit sum of the eight little-endian words at reply bytes
             // 4..19, truncated to 16 bits, and is compared with bytes 2 and 3.
-            for (int i = 2; i <= 9; i++) iChkSum1 += res[(2 * i) + 1] * 0x100 + res[2 * i];
+            for (int i = 2; i <= 9; i++) checksum += res[(2 * i) + 1] * 0x100 + res[2 * i];
 
-            Byte lowChkSumByte = Convert.ToByte(iChkSum1 & 0xff);
-            Byte highChkSumByte = Convert.ToByte((iChkSum1 & 0xff00) >> 8);
+            Byte lowChkSumByte = Convert.ToByte(checksum & 0xff);
+            Byte highChkSumByte = Convert.ToByte((checksum & 0xff00) >> 8);
             if ((lowChkSumByte == res[2]) && (highChkSumByte == res[3]))
             {
                 retData = res;
