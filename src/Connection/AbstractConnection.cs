@@ -234,8 +234,8 @@ namespace TeldaLor.PcLink.Connection {
         /// Returns null instead of throwing when the meter does not answer or the reply fails its
         /// checks.
         /// </summary>
-        public TeldaLor.PcLink.Meter.Record.MeterInfo GetMeterInfo() {
-            TeldaLor.PcLink.Meter.Record.MeterInfo retMeterInfo = null;
+        public MeterInfo GetMeterInfo() {
+            MeterInfo retMeterInfo = null;
             
             try {
                 // send sync command
@@ -246,7 +246,7 @@ namespace TeldaLor.PcLink.Connection {
                 // The type letter is 64 plus byte 4, so a value of 1 gives 'A'.
                 string type = string.Concat((char)(64 + response[4]));//5byte
                 int resolution= response[5];//6byte
-                retMeterInfo = new TeldaLor.PcLink.Meter.Record.MeterInfo(version,type,resolution);
+                retMeterInfo = new MeterInfo(version,type,resolution);
 
                 return retMeterInfo;
             } catch (Exception) {
@@ -283,7 +283,7 @@ namespace TeldaLor.PcLink.Connection {
         /// <param name="retryTimes">當傳送command失敗後，要prepare資料，再嘗試傳送幾次</param>
         /// <returns>接受到meter的data</returns>
         public virtual byte[] SendAndReceive(byte[] txCmdWithoutLastByteCheckSum, int rxCmdLength, int retryTimes) {
-            System.Exception rethrowException = null;
+            Exception rethrowException = null;
             // The checksum byte is appended once here, and the same frame is resent on every
             // attempt.
             byte[] txCmd = MeterCmdUtil.AppendOneByteCheckSumToCmd(txCmdWithoutLastByteCheckSum);
@@ -324,7 +324,7 @@ namespace TeldaLor.PcLink.Connection {
         }
 
         public byte[] SendAndReceiveNoChecksum(byte[] txCmd, int rxCmdLength, int retryTimes) {
-            System.Exception rethrowException = null;
+            Exception rethrowException = null;
             
             for (int i = 0; i < retryTimes; i++) {
                 try {
@@ -367,9 +367,7 @@ namespace TeldaLor.PcLink.Connection {
         /// <param name="meterPID">用來接收product id</param>
         /// <returns>HID device所支援的連線方式，X-wing device為STHID; 晶宏device為SiliconLabHID</returns>
         public HIDConnectWay HIDDeviceConnectWay(out ushort meterVID, out ushort meterPID) {
-            List<DeviceInfo> HidDeviceList = new List<DeviceInfo>();
-            meterVID = 0;
-            meterPID = 0;
+            List<DeviceInfo> HidDeviceList;
             return HIDDeviceConnectWay(out HidDeviceList,out meterVID, out meterPID);
         }
 
@@ -386,10 +384,9 @@ namespace TeldaLor.PcLink.Connection {
             // IDs stay 0 if none is accepted.
             HIDConnectWay connectWay = HIDConnectWay.NoDefine;
             int index = 0;
-            meterVID = (ushort)(index);
-            meterPID = (ushort)(index);
+            meterVID = 0;
+            meterPID = 0;
 
-            index = 0;
             HidDeviceList = HidDevice(infos, hidDeviceMgr);
             for (int i = 0; i < infos.Length; i++) {
                 if (infos[i].ProductID == SonixPID && infos[i].VendorID == SonixVID) {
@@ -440,7 +437,7 @@ namespace TeldaLor.PcLink.Connection {
 
         private List<DeviceInfo> HidDevice(HidDeviceInfo[] infos,HidDeviceMgr mgr)
         {
-            List<DeviceInfo> ListInfo = new List<DeviceInfo>();
+            List<DeviceInfo> listInfo = new List<DeviceInfo>();
             // The index runs alongside the foreach, so the report-length check looks up the same
             // device as info.
             int index = 0;
@@ -457,11 +454,11 @@ namespace TeldaLor.PcLink.Connection {
                         MeterPID = info.ProductID,
                         MeterVID = info.VendorID
                     };
-                    ListInfo.Add(tempInfo);
+                    listInfo.Add(tempInfo);
                 }
                 index += 1;
             }
-            return ListInfo;
+            return listInfo;
         }
   
     }
